@@ -102,11 +102,8 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
 
                 inParams = cmApp.GetMethodParameters("GetCIDocumentBody");
 
-                
+                foreach (string documentID in documentIDs)
                 {
-                    // Only the tenth document returned by GetCIDocuments is read; fewer than ten
-                    // documents makes ElementAt throw, and that exception is not caught below.
-                    string documentID = documentIDs.ElementAt(9);
                     inParams["DocumentID"] = documentID;
                     outParams = cmApp.InvokeMethod("GetCIDocumentBody", inParams, null);
                     // A non-zero ReturnValue leaves both lists empty while the method still
@@ -170,7 +167,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
         /// <summary>
         /// Chooses what to do with one application record. New records are inserted unless already
         /// superseded or expired. Existing ones are skipped when DateLastModified equals the stored
-        /// DateCreated, and otherwise updated, or deleted if superseded or expired.
+        /// LastModified, and otherwise updated, or deleted if superseded or expired.
         /// </summary>
         private OperationType GetOperationType(IWrappedManagementObject applicationInstanceObject, string[] splitValues)
         {
@@ -178,11 +175,10 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
             OperationType op = OperationType.Insert;
             if (applicationInstanceObject != null)
             {
-                // Stored DateCreated is compared against the site's DateLastModified, so an
-                // unchanged application is recognised only while those two values stay equal; an
-                // empty or malformed DMTF value makes the converter throw.
+                // Stored LastModified is compared against the site's DateLastModified; an empty or
+                // malformed DMTF value makes the converter throw.
                 DateTime wmiSiteLastModifiedDate = ManagementDateTimeConverter.ToDateTime(GetPropertyValue(splitValues, "DateLastModified"));
-                DateTime miLastModifiedDate = DateTime.Parse(applicationInstanceObject["DateCreated"].ToString());
+                DateTime miLastModifiedDate = DateTime.Parse(applicationInstanceObject["LastModified"].ToString());
                 if (!wmiSiteLastModifiedDate.Equals(miLastModifiedDate))
                 {
                     op = OperationType.Update;
