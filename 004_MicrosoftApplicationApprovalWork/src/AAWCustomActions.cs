@@ -15,7 +15,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
 {
     using ServiceManager = Microsoft.ECAL.SystemCenter.Deployment.Helper.ServiceManager;
     using ManagementPackImport = Microsoft.ECAL.SystemCenter.Deployment.Helper.ServiceManager.ManagementPackImport;
-    using Properties = Microsoft.ApplicationApprovalWorkflow.Setup.CustomActions.Properties;
+    using Properties = Microsoft.ECAL.SystemCenter.Deployment.Helper.Properties;
 
     public class AAWCustomActions
     {
@@ -322,8 +322,9 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
             aawHelper.ManagementPacksBundled = managementPackBundles;
             aawHelper.ManagementPacksSealed = managementPacks;
             aawHelper.ManagementPacksUnsealed = individualManagementPacks;
-            // KeyToken is set only for removal. The import path never sets it.
-            aawHelper.KeyToken = "67599a331335e1fb";
+            // KeyToken is set only for removal. The import path never sets it. It is the token of
+            // the key the packs are sealed with, Microsoft.ApplicationApprovalWorkflow.snk.
+            aawHelper.KeyToken = "38377bceecc34182";
             aawHelper.CommonMPPrefix = "Microsoft.ApplicationApprovalWorkflow";
             bool removalResult = true;
 
