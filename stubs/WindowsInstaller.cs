@@ -16,9 +16,7 @@ namespace Microsoft.Deployment.WindowsInstaller
 
     public enum MessageResult
     {
-        None,
-        OK,
-        Cancel
+        OK
     }
 
     public enum InstallMessage

@@ -12,7 +12,6 @@ namespace System.Management
 {
     public enum ImpersonationLevel
     {
-        Default,
         Impersonate
     }
 

@@ -26,19 +26,16 @@ namespace Microsoft.EnterpriseManagement.Common
 
     public enum TraversalDepth
     {
-        OneLevel,
-        Recursive
+        OneLevel
     }
 
     public enum ObjectPropertyRetrievalBehavior
     {
-        All,
-        OnlyRequested
+        All
     }
 
     public enum ObjectRetrievalOptions
     {
-        Buffered,
         NonBuffered
     }
 

@@ -18,11 +18,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
         public string Name { get; internal set; }
         internal ManagementPack Pack { get; set; }
 
-        public override string ToString()
-        {
-            return Name;
-        }
-
         // Ids stay the same for the same pack and name, in every run.
         internal static Guid IdOf(string pack, string name)
         {

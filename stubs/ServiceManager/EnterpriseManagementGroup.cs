@@ -154,9 +154,7 @@ namespace Microsoft.EnterpriseManagement
 
         public IList<ManagementPackEnumeration> GetChildEnumerations(Guid parentId, TraversalDepth depth)
         {
-            return _group.Load().All<ManagementPackEnumeration>().Where(e => e.ParentId == parentId)
-                .SelectMany(e => new[] { e }.Concat(depth == TraversalDepth.Recursive ? GetChildEnumerations(e.Id, depth) : new ManagementPackEnumeration[0]))
-                .ToList();
+            return _group.Load().All<ManagementPackEnumeration>().Where(e => e.ParentId == parentId).ToList();
         }
 
         public ManagementPackTypeProjection GetTypeProjection(string name, ManagementPack pack)
