@@ -148,7 +148,16 @@ namespace Tests
             Assert.Null(error);
             Assert.False(new ServiceManager("sm.example.invalid").CheckServiceManagerConnection(out error));
             Assert.Equal("Installation must run on the local SM Management Server: {0}", error);
+
+            Import(Data("Test.Library.xml"), Data("Test.Bundle.xml"));
             Assert.True(Helper().CheckReferences());
+            Assert.False(Helper(bundled: new string[0]).CheckReferences());
+            Assert.Contains("\tManagement Pack Test.Bundle references Test.Library", _messages);
+            var remote = Helper(bundled: new string[0]);
+            remote.ServiceManagerServer = "sm.example.invalid";
+            Assert.True(remote.CheckReferences());
+            Uninstall("Test.Bundle");
+            Assert.True(Helper(bundled: new string[0]).CheckReferences());
         }
 
         [Fact]

@@ -37,6 +37,14 @@ namespace Tests
             }
         }
 
+        protected static void Uninstall(string unsealedPack)
+        {
+            using (var group = new EnterpriseManagementGroup("localhost"))
+            {
+                group.ManagementPacks.UninstallManagementPack(group.ManagementPacks.GetManagementPack(unsealedPack, null, new Version(1, 0, 0, 0)));
+            }
+        }
+
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("SERVICEMANAGER_STATE_FOLDER", null);

@@ -156,11 +156,16 @@ namespace Tests
         }
 
         [Fact]
-        public void ChecksReferences()
+        public void ChecksReferencesFromOtherPacks()
         {
-            var session = new Session();
-            Assert.Equal(ActionResult.Success, AAWCustomActions.CheckReferences(session));
-            Assert.Contains("[TRACE] Checking for any dependencies on Management Packs.", session.LogLines);
+            Import(Packs("Core.mp"), Data("Test.Extension.xml"));
+            var session = Deferred();
+            Assert.Equal(ActionResult.Failure, AAWCustomActions.CheckReferences(session));
+            Assert.Equal(new[] { "[TRACE] Checking for any dependencies on Management Packs.",
+                "[TRACE] One or more references to the desired MPs were found. Process aborted." }, session.LogLines);
+
+            Uninstall("Test.Extension");
+            Assert.Equal(ActionResult.Success, AAWCustomActions.CheckReferences(Deferred()));
         }
     }
 }

@@ -363,8 +363,8 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
             List<ManagementPackImport> managementPackBundles = GetBundles();
             List<ManagementPackImport> individualManagementPacks = GetUnsealed();
 
-            // The combined list covers sealed packs, bundles and unsealed packs. ReferencesFound
-            // returns false for any input, so this action always succeeds.
+            // The combined list covers sealed packs, bundles and unsealed packs. The action fails
+            // when an installed pack outside the list references one of them.
             List<ManagementPackImport> wholeList = new List<ManagementPackImport>(managementPacks);
             wholeList.AddRange(managementPackBundles);
             wholeList.AddRange(individualManagementPacks);
@@ -380,7 +380,12 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
 
         private static bool ReferencesFound(List<ManagementPackImport> wholeList, Session session)
         {
-            bool result = false;
+            ServiceManager aawHelper = new ServiceManager(session.CustomActionData["ServiceManagerHost"].ToString());
+            aawHelper.ManagementPacksSealed = wholeList;
+            aawHelper.ManagementPacksBundled = new List<ManagementPackImport>();
+            aawHelper.ManagementPacksUnsealed = new List<ManagementPackImport>();
+            aawHelper.CommonMPPrefix = "Microsoft.ApplicationApprovalWorkflow";
+            bool result = !aawHelper.CheckReferences();
 
             return result;
         }

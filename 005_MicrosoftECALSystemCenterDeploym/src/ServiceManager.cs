@@ -633,7 +633,7 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             wholeList.AddRange(mpbImports);
             wholeList.AddRange(unsealedMPImports);
 
-            // ReferencesFound always returns false as shown, so this method always returns true.
+            // True when no installed pack outside the list depends on a listed pack.
             if (ReferencesFound(wholeList))
             {
                 return false;
@@ -644,7 +644,26 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
         private bool ReferencesFound(List<ManagementPackImport> wholeList)
         {
             const bool referenceResult = false;
+            EnterpriseManagementGroup emg;
+            string errorMessage;
+            // Without a connection nothing is found; the removal that follows reports the error.
+            if (!ConnectToServiceManager(_serviceManagerServer, out emg, out errorMessage))
+            {
+                return referenceResult;
+            }
 
+            var names = wholeList.Select(mpImport => mpImport.ManagementPackName).ToList();
+            foreach (var mp in emg.ManagementPacks.GetManagementPacks().Where(anMP => names.Contains(anMP.Name)))
+            {
+                foreach (var dependent in emg.ManagementPacks.GetDependentManagementPacks(mp))
+                {
+                    if (!names.Contains(dependent.Name))
+                    {
+                        InvokeProgressMessage("\tManagement Pack " + dependent.Name + " references " + mp.Name);
+                        return true;
+                    }
+                }
+            }
             return referenceResult;
         }
         #endregion

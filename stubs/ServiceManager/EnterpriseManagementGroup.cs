@@ -87,6 +87,14 @@ namespace Microsoft.EnterpriseManagement
         }
 
         /// <summary>
+        /// The installed packs whose manifests reference the pack.
+        /// </summary>
+        public IList<ManagementPack> GetDependentManagementPacks(ManagementPack pack)
+        {
+            return _group.Load().Packs.Where(p => p.References.Contains(pack.Name)).ToList();
+        }
+
+        /// <summary>
         /// A null key token finds an unsealed pack only.
         /// </summary>
         public ManagementPack GetManagementPack(string name, string keyToken, Version version)
