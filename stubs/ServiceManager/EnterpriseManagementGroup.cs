@@ -86,12 +86,9 @@ namespace Microsoft.EnterpriseManagement
             return _group.Load().Packs.Where(criteria.Matches).ToList();
         }
 
-        /// <summary>
-        /// The installed packs whose manifests reference the pack.
-        /// </summary>
         public IList<ManagementPack> GetDependentManagementPacks(ManagementPack pack)
         {
-            return _group.Load().Packs.Where(p => p.References.Contains(pack.Name)).ToList();
+            return _group.Load().Dependents(pack).ToList();
         }
 
         /// <summary>

@@ -190,12 +190,20 @@ namespace Microsoft.EnterpriseManagement
         }
 
         /// <summary>
+        /// The installed packs whose manifests reference the pack.
+        /// </summary>
+        internal IEnumerable<ManagementPack> Dependents(ManagementPack pack)
+        {
+            return Packs.Where(p => p.References.Contains(pack.Name));
+        }
+
+        /// <summary>
         /// Removes the pack with its objects and their relationships; a pack that another installed
         /// pack references stays.
         /// </summary>
         internal void Uninstall(ManagementPack pack)
         {
-            var dependent = Packs.FirstOrDefault(p => p.References.Contains(pack.Name));
+            var dependent = Dependents(pack).FirstOrDefault();
             if (dependent != null)
             {
                 throw new ManagementPackException(string.Format(CultureInfo.InvariantCulture, "'{0}' is referenced by '{1}'", pack.Name, dependent.Name));
