@@ -336,8 +336,6 @@ namespace Microsoft.EnterpriseManagement.Common
     internal static class Criteria
     {
         private static readonly XNamespace Ns = "http://Microsoft.EnterpriseManagement.Core.Criteria/";
-        private static readonly System.Text.RegularExpressions.Regex PropertyPattern =
-            new System.Text.RegularExpressions.Regex(@"Property\[Type='[^']*'\]/(\w+)\$");
 
         internal static bool Matches(XElement criteria, EnterpriseManagementObject o, Server server)
         {
@@ -369,7 +367,7 @@ namespace Microsoft.EnterpriseManagement.Common
         {
             var generic = left.Name.LocalName == "GenericProperty";
             var text = generic ? (string)left.Attribute("Path") ?? string.Empty : left.Value;
-            var name = generic ? left.Value : PropertyPattern.Match(text).Groups[1].Value;
+            var name = generic ? left.Value : ManagementPack.PropertyPattern.Match(text).Groups[1].Value;
             var objects = new[] { o }.AsEnumerable();
             var path = ManagementPack.PathPattern.Match(text);
             if (path.Success)

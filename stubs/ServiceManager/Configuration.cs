@@ -121,11 +121,10 @@ namespace Microsoft.EnterpriseManagement.Configuration
     public class ManagementPack : ManagementPackElement
     {
         internal static readonly Regex PathPattern = new Regex(@"Relationship='([^']+)'(?:\s+SeedRole='(\w+)')?");
-        private static readonly Regex TemplatePath = new Regex(@"Property\[Type='[^']*'\]/(\w+)\$");
+        internal static readonly Regex PropertyPattern = new Regex(@"Property\[Type='[^']*'\]/(\w+)\$");
         private readonly Dictionary<string, string> _references = new Dictionary<string, string>();
 
         internal readonly List<ManagementPackElement> Elements = new List<ManagementPackElement>();
-        internal readonly List<string> References = new List<string>();
         internal XElement Xml;
 
         /// <summary>
@@ -151,7 +150,6 @@ namespace Microsoft.EnterpriseManagement.Configuration
             foreach (var reference in manifest.Elements("References").Elements("Reference"))
             {
                 _references[(string)reference.Attribute("Alias")] = reference.Element("ID").Value;
-                References.Add(reference.Element("ID").Value);
             }
 
             foreach (var c in root.Descendants("ClassType"))
@@ -191,13 +189,18 @@ namespace Microsoft.EnterpriseManagement.Configuration
                 var template = Add(new ManagementPackObjectTemplate { TypeId = Ref((string)t.Attribute("TypeID")).Value }, t);
                 foreach (var property in t.Elements("Property"))
                 {
-                    template.Values[TemplatePath.Match((string)property.Attribute("Path")).Groups[1].Value] = property.Value;
+                    template.Values[PropertyPattern.Match((string)property.Attribute("Path")).Groups[1].Value] = property.Value;
                 }
             }
             foreach (var r in root.Elements("Resources").Elements())
             {
                 Add(new ManagementPackResource { FileName = (string)r.Attribute("FileName") }, r);
             }
+        }
+
+        internal IEnumerable<string> References
+        {
+            get { return _references.Values; }
         }
 
         public string KeyToken { get; internal set; }
