@@ -132,10 +132,9 @@ namespace Tests
             Assert.Equal("alice,carol", catalog.ApplicationOwnersAsString);
             Assert.Equal("bob,dave", catalog.ApplicationSupportAsString);
 
-            var unreadable = new ApplicationCatalog("localhost", _site);
-            Assert.True(unreadable.GetApplicationOwnerAndSupportContact("302"));
-            Assert.True(unreadable.GetApplicationOwnerAndSupportContact("303"));
-            Assert.Equal(string.Empty, unreadable.ApplicationOwnersAsString + unreadable.ApplicationSupportAsString);
+            Assert.True(catalog.GetApplicationOwnerAndSupportContact("302"));
+            Assert.True(catalog.GetApplicationOwnerAndSupportContact("303"));
+            Assert.Equal(string.Empty, catalog.ApplicationOwnersAsString + catalog.ApplicationSupportAsString);
         }
 
         [Fact]
@@ -165,6 +164,7 @@ namespace Tests
             Assert.True(requests.DoesApplicationRequestExist("REQ-1"));
             Assert.False(requests.DoesApplicationRequestExist("REQ-2"));
             Assert.Equal(new[] { "Existing SM requests count: 1", "Existing SM requests count: 0" }, observer.Messages);
+            Assert.Equal("REQ-1", requests.GetPropertyValue(new[] { "ParentRequestId=REQ-0", "RequestId=REQ-1", "Title=RequestId" }, "RequestId"));
         }
 
         private class Collector : IObserver<string>

@@ -28,8 +28,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
         private string _smServerName;
         private string _siteCode;
         /// <summary>
-        /// Owner and support strings are appended to on every call and never reset, so reusing one
-        /// instance across applications carries earlier ids forward.
+        /// Owner and support strings are reset on every call to GetApplicationOwnerAndSupportContact.
         /// </summary>
         private string _applicationOwners = string.Empty;
         private string _applicationSupport = string.Empty;
@@ -86,6 +85,8 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
 
             var appOwnerList = new List<String>();
             var appSupportList = new List<String>();
+            _applicationOwners = string.Empty;
+            _applicationSupport = string.Empty;
 
             // A null result covers a failed connection, a non-numeric id and a CI_ID that doesn't
             // match exactly one application; in every case this method still returns true with no
@@ -150,7 +151,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
                 }
             }
             // Builds a comma-separated list, then trims the one trailing comma. For owners "a" and
-            // "b" the result is "a,b"; with no owners the string stays unchanged.
+            // "b" the result is "a,b"; with no owners the string stays empty.
             appOwnerList.ForEach(anAppOwner => _applicationOwners = _applicationOwners + anAppOwner + ",");
             appSupportList.ForEach(anAppSupport => _applicationSupport = _applicationSupport + anAppSupport + ",");
             if (_applicationOwners.EndsWith(","))
@@ -573,9 +574,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
                         catch (Exception ex)
                         {
                             errorMessage = ex.ToString();
-                            // A failure to set Deleted status is recorded in errorMessage but
-                            // still reported as success.
-                            isSuccess = true;
+                            isSuccess = false;
                         }
                         break;
                     default:
@@ -625,7 +624,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
                     {
                         if (tempApplicationOwners.Count() != 0 || tempApplicationSupport.Count() != 0)
                         {
-                            isSuccess = UpdateApplicationAppOwnerAndContact(applicationInstanceObject, tempApplicationOwners, tempApplicationSupport);
+                            isSuccess = UpdateApplicationAppOwnerAndContact(applicationInstanceObject, tempApplicationOwners, tempApplicationSupport) && isSuccess;
                         }
                     }
                     

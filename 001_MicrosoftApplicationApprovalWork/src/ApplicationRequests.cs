@@ -33,8 +33,8 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
         {
             string returnValue = string.Empty;
 
-            //Get the value array that contains the property name
-            var propertyValuePairs = valueArray.Where(aPropertyValuePair => aPropertyValuePair.ToUpperInvariant().Contains(propertyName.ToUpperInvariant()));
+            //Get the value array whose name is the property name
+            var propertyValuePairs = valueArray.Where(aPropertyValuePair => aPropertyValuePair.Split('=')[0].Trim().ToUpperInvariant() == propertyName.ToUpperInvariant());
 
             //If there is only one matching
             if (propertyValuePairs.Count() == 1)
