@@ -135,7 +135,7 @@ namespace Tests
 
             Assert.True(helper.ImportManagementPacks(true));
             _messages.Clear();
-            Assert.True(helper.RollbackManagementPacks());
+            Assert.True(Helper(sealedPacks: new[] { "Library", "Missing" }).RollbackManagementPacks());
             Assert.Equal(new[] { "Test.Unsealed", "Test.Bundle", "Test.Library" }, _messages.Where(m => m.StartsWith("\tTest.")).Select(m => m.Trim()));
             Assert.Equal(new[] { "System.Library" }, Installed().Keys);
         }
@@ -166,6 +166,8 @@ namespace Tests
             var runbook = new Orchestrator(Payload("Runbook.OIS_export"));
             Assert.True(runbook.ReplaceRunbookValue("SMServerName", "sm01"));
             Assert.False(runbook.ReplaceRunbookValue("NoSuchVariable", "x"));
+            Assert.False(runbook.ReplaceRunbookValues(new Dictionary<string, string> { { "NoSuchVariable", "x" }, { "SMServerName", "sm01" } }));
+            Assert.True(runbook.WriteRunbookToDisk());
             Assert.True(runbook.WriteRunbookToDisk());
             Assert.Equal("sm01", XDocument.Load(Payload("Runbook.OIS_export"))
                 .XPathSelectElement("ExportData/GlobalSettings/Variables/Folder/Folder/Folder/Objects/Object[Name='SMServerName']/Value").Value);
@@ -174,6 +176,8 @@ namespace Tests
             Assert.Equal("c2FsdA==", encrypted.GetSaltValue());
             Assert.True(encrypted.ReplaceRunbookValues(new Dictionary<string, string> { { "SMServerName", "sm02" } }));
             Assert.False(encrypted.ReplaceRunbookValue("NoSuchVariable", "x"));
+            Assert.False(encrypted.ReplaceRunbookValues(new Dictionary<string, string> { { "NoSuchVariable", "x" }, { "SMServerName", "sm02" } }));
+            Assert.True(encrypted.WriteRunbookToDisk(Payload("Other.OIS_export")));
             Assert.True(encrypted.WriteRunbookToDisk(Payload("Copy.OIS_export")));
             Assert.Contains("<Value datatype=\"string\">sm02</Value>", File.ReadAllText(Payload("Copy.OIS_export")));
         }

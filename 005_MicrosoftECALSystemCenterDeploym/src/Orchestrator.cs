@@ -37,11 +37,12 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             if (File.Exists(exportedRunbookPath))
             {
                 // Load parses the whole file, so malformed XML throws from the constructor. A
-                // missing file leaves _runbookFile null.
+                // missing file leaves _runbookFile null and sets _errorMessage.
                 _runbookFile = XDocument.Load(exportedRunbookPath);
             }
             else
             {
+                _errorMessage = "No Runbook file found.";
                 InvokeProgressMessage("[ERROR] ********* No Runbook file found.");
             }
         }
@@ -115,11 +116,11 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
 
             bool valueReplaced = true;
 
-            // The result is overwritten on each pass, so only the last entry's outcome is
-            // returned. An empty dictionary returns true.
+            // Every entry is tried; false when any of them was not replaced. An empty dictionary
+            // returns true.
             foreach (KeyValuePair<string, string> entry in propertyAndValueList)
             {
-                valueReplaced = ReplaceRunbookValue(entry.Key, entry.Value);
+                valueReplaced = ReplaceRunbookValue(entry.Key, entry.Value) && valueReplaced;
             }
             InvokeProgressMessage("[-] Replace Runbook Values");
 
@@ -147,17 +148,13 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             {
                 InvokeProgressMessage("Creating Runbook File: " + runbookPath);
 
-                StreamWriter outputFile = File.CreateText(runbookPath);
-                outputFile.AutoFlush = true;
+                using (StreamWriter outputFile = File.CreateText(runbookPath))
+                {
+                    outputFile.AutoFlush = true;
 
-                // XDocument.ToString leaves out the XML declaration.
-                outputFile.Write(_runbookFile.ToString());
-                outputFile.Close();
-
-                _runbookContents = string.Empty;
-                // After a successful write the document is dropped, so later replacements throw
-                // and later writes return false.
-                _runbookFile = null;
+                    // XDocument.ToString leaves out the XML declaration.
+                    outputFile.Write(_runbookFile.ToString());
+                }
             }
             catch (Exception exp)
             {

@@ -32,8 +32,8 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
         {
            _exportedRunbookPath = exportedRunbookPath;
 
-            // If the file does not exist, _runbookFile stays null, and GetSaltValue or
-            // ReplaceRunbookValue will throw when called.
+            // If the file does not exist, _runbookFile stays null, _errorMessage is set, and
+            // GetSaltValue or ReplaceRunbookValue will throw when called.
             if (File.Exists(exportedRunbookPath))
            {
                using (StreamReader runbookContents = File.OpenText(exportedRunbookPath))
@@ -43,6 +43,7 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
            }
            else
            {
+               _errorMessage = "No Runbook file found.";
                InvokeProgressMessage("[ERROR] ********* No Runbook file found.");
            }
         }
@@ -70,8 +71,12 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
 
             // Takes the text between the first <EncryptionSalt> and the next </EncryptionSalt>.
             // For example, a header at 0 (16 characters long) and a footer at 20 give
-            // Substring(16, 4). With no header, the index is -1 and the footer search throws.
+            // Substring(16, 4). With no header, the salt is empty.
             int startOfSaltValueHeader = _runbookFile.IndexOf(saltHeader);
+            if (startOfSaltValueHeader == -1)
+            {
+                return saltValue;
+            }
             int startOfSaltValueFooter = _runbookFile.IndexOf(saltFooter, startOfSaltValueHeader);
             saltValue = _runbookFile.Substring(startOfSaltValueHeader + saltHeader.Length, (startOfSaltValueFooter - (startOfSaltValueHeader + saltHeader.Length))); 
 
@@ -132,11 +137,11 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
 
             bool valueReplaced = true;
 
-            // The result is overwritten on each pass, so it reports only the last entry. An empty
-            // dictionary returns true.
+            // Every entry is tried; false when any of them was not replaced. An empty dictionary
+            // returns true.
             foreach (KeyValuePair<string, string> entry in propertyAndValueList)
             {
-                valueReplaced = ReplaceRunbookValue(entry.Key, entry.Value);
+                valueReplaced = ReplaceRunbookValue(entry.Key, entry.Value) && valueReplaced;
             }
             InvokeProgressMessage("[-] Replace Runbook Values");
 
@@ -164,16 +169,12 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
                 InvokeProgressMessage("Creating Runbook File: " + runbookPath);
 
                 // CreateText creates the file or overwrites an existing one, writing UTF-8.
-                StreamWriter outputFile = File.CreateText(runbookPath);
-                outputFile.AutoFlush = true;
+                using (StreamWriter outputFile = File.CreateText(runbookPath))
+                {
+                    outputFile.AutoFlush = true;
 
-                outputFile.Write(_runbookFile.ToString());
-                outputFile.Close();
-
-                // After a successful write the content is cleared, so later replacements find
-                // nothing and a second write produces an empty file. After a failure the content
-                // is kept.
-                _runbookFile = string.Empty;
+                    outputFile.Write(_runbookFile.ToString());
+                }
             }
             catch (Exception exp)
             {

@@ -259,12 +259,14 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
                         bundle.AddManagementPack(mp);
 
                         var resources = mp.GetResources<ManagementPackResource>();
+                        var resourceStreams = new List<Stream>();
                         foreach (var mpResource in resources)
                         {
                             // Resource files are looked up by their FileName in the source folder,
-                            // so they must sit beside the XML. The streams are not closed here;
-                            // the CA2000 suppression on the method covers this.
+                            // so they must sit beside the XML. The streams are closed once the
+                            // bundle is written.
                             var resourceStream = new FileStream(Path.Combine(_sourceFolder, mpResource.FileName), FileMode.Open, FileAccess.Read, FileShare.Read);
+                            resourceStreams.Add(resourceStream);
 
                             InvokeProgressMessage(string.Format("\t\tAdding Resource {0}",mpResource.Name));
                             bundle.AddResourceStream(mp, mpResource.Name, resourceStream, ManagementPackBundleStreamSignature.Empty);
@@ -273,6 +275,7 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
                         // The bundle is written to the source folder under the pack name. The
                         // import step reads "<name>.mpb" from that same folder.
                         bundleWriter.Write(bundle, Path.Combine(_sourceFolder, mpbImport.ManagementPackName));
+                        resourceStreams.ForEach(resourceStream => resourceStream.Dispose());
                     }
                     else
                     {
@@ -570,8 +573,12 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
                             }
                             catch (Exception ex)
                             {
-                                // Any lookup failure stops the whole removal, regardless of
-                                // skipIfNotExist.
+                                // A pack that is not installed is passed over when skipIfNotExist
+                                // is set; any other lookup failure stops the whole removal.
+                                if (skipIfNotExist && ex is ObjectNotFoundException)
+                                {
+                                    continue;
+                                }
                                 InvokeProgressMessage("\tManagement Pack Exception: " + ex);
                                 result = false;
                                 break;
