@@ -115,8 +115,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
 
                 try
                 {
-                    // Import failures are only logged here. An exception leaves importResult at
-                    // true, so the runbook step still runs after a thrown import.
+                    // A failed or thrown import is logged, and the runbook step does not run.
                     importResult = smHelper.ImportManagementPacks(true);
                     // _progressMessage holds every line the helper reported through
                     // Delegate_HandleProgressMessage1 during the import. It is cleared right
@@ -126,6 +125,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                 catch (Exception ex)
                 {
                     session.Log(_progressMessage + "\r\n\r\n" + ex.ToString());
+                    importResult = false;
                 }
                 _progressMessage = string.Empty;
                 if (importResult)
@@ -332,8 +332,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
             InstallerProgressMessage(session, "[TRACE] Performing Removal...");
             try
             {
-                // A thrown exception is logged and removalResult stays true, so the action still
-                // reports Success.
+                // A thrown exception is logged and the action reports Failure.
                 removalResult = aawHelper.RemoveManagementPacks(true);
             }
             catch (Exception ex)
@@ -341,6 +340,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                 // _progressMessage is not filled during removal, because no progress handler is
                 // attached to aawHelper.
                 session.Log("[ERROR] " + _progressMessage + "\r\n\r\n" + ex.ToString());
+                removalResult = false;
             }
             if (!removalResult)
             {
