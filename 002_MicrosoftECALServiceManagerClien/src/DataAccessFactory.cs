@@ -3,8 +3,8 @@ using System;
 namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
 {
     /// <summary>
-    /// Holds one process-wide provider with no locking, so two threads calling the getter first may
-    /// each create a default and one replaces the other.
+    /// Holds one process-wide provider; the getter and setter take one lock, so every caller sees
+    /// the same provider.
     /// </summary>
     public static class DataAccessFactory
     {
@@ -12,6 +12,7 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
         /// Saving off the data access provider that was utilized possibly to use it across the projects
         /// </summary>
         private static IDataAccessProvider _dataAccessProvider;
+        private static readonly object _dataAccessProviderLock = new object();
 
         /// <summary>
         /// Gets the data access provider utilized, if the dataAccessProvider is not set returns a default simple DataAccessProvider
@@ -21,7 +22,10 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
         {
             // A default provider is created lazily only when none was set; a provider set later
             // replaces it for all subsequent callers.
-            return _dataAccessProvider ?? (_dataAccessProvider = new DataAccessProvider());
+            lock (_dataAccessProviderLock)
+            {
+                return _dataAccessProvider ?? (_dataAccessProvider = new DataAccessProvider());
+            }
         }
 
         /// <summary>
@@ -36,7 +40,10 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
                 throw new ArgumentNullException(nameof(dataAccessProvider));
             }
 
-            _dataAccessProvider = dataAccessProvider;
+            lock (_dataAccessProviderLock)
+            {
+                _dataAccessProvider = dataAccessProvider;
+            }
         }
     }
 }
