@@ -118,27 +118,27 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
                             // even slightly, nothing matches.
                             XDocument applicationCatalog = XDocument.Parse(outParams.Properties["Document"].Value.ToString().Replace("xmlns=\"http://www.w3.org/2008/03/sml-if\"", string.Empty));
 
-                            var documents = applicationCatalog.Elements("model").Elements("instances").Elements("document").Where(documents1 => documents1.Attribute("documentType").Value == "0"); 
+                            var documents = applicationCatalog.Elements("model").Elements("instances").Elements("document").Where(document => document.Attribute("documentType").Value == "0"); 
                             if (documents != null && documents.Count() > 0)
                             {
                                 // The same trick for the digest payload: the literal must match
                                 // the attribute text exactly, including order and spacing, or
                                 // Element("Application") finds nothing.
-                                XDocument temp = XDocument.Parse(documents.First().Element("data").FirstNode.ToString().Replace("xmlns=\"http://schemas.microsoft.com/SystemCenterConfigurationManager/2009/AppMgmtDigest\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", string.Empty));
+                                XDocument applicationDigest = XDocument.Parse(documents.First().Element("data").FirstNode.ToString().Replace("xmlns=\"http://schemas.microsoft.com/SystemCenterConfigurationManager/2009/AppMgmtDigest\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"", string.Empty));
 
-                                var managingAuthorities = temp.Elements().Select(properties => properties.Element("Application").Element("Owners"));
-                                foreach (var managingAuthority in managingAuthorities)
+                                var owners = applicationDigest.Elements().Select(properties => properties.Element("Application").Element("Owners"));
+                                foreach (var owner in owners)
                                 {
                                     // Only the first User under Owners is taken per element; a
                                     // missing Owners or User node throws NullReferenceException,
                                     // which the XmlException handler does not catch.
-                                    appOwnerList.Add(managingAuthority.Element("User").Attribute("Id").Value.ToString());
+                                    appOwnerList.Add(owner.Element("User").Attribute("Id").Value);
                                 }
 
-                                var updatingAuthorities = temp.Elements().Select(properties => properties.Element("Application").Element("Contacts"));
-                                foreach (var updatingAuthority in updatingAuthorities)
+                                var contacts = applicationDigest.Elements().Select(properties => properties.Element("Application").Element("Contacts"));
+                                foreach (var contact in contacts)
                                 {
-                                    appSupportList.Add(updatingAuthority.Element("User").Attribute("Id").Value.ToString());
+                                    appSupportList.Add(contact.Element("User").Attribute("Id").Value);
                                 }
                             }
                         }
@@ -527,9 +527,9 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
                         applicationInstanceObject["LastModified"] = ManagementDateTimeConverter.ToDateTime(GetPropertyValue(splitValues, "DateLastModified"));
 
                         //Set Available status when the application is neither superseded nor expired
-                        Boolean b1 = false;
-                        Boolean b2 = false;
-                        if (Boolean.TryParse(GetPropertyValue(splitValues, "IsSuperseded"), out b1) && Boolean.TryParse(GetPropertyValue(splitValues, "IsExpired"), out b2) && !b2 && !b1)
+                        Boolean isSuperseded = false;
+                        Boolean isExpired = false;
+                        if (Boolean.TryParse(GetPropertyValue(splitValues, "IsSuperseded"), out isSuperseded) && Boolean.TryParse(GetPropertyValue(splitValues, "IsExpired"), out isExpired) && !isExpired && !isSuperseded)
                         {
                             applicationInstanceObject["Status"] = appStatusAvailable;
                             break;

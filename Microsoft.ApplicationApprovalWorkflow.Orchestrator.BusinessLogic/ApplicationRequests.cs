@@ -62,9 +62,9 @@ namespace Microsoft.ApplicationApprovalWorkflow.Orchestrator.BusinessLogic
         {
             CriteriaBuilder cb = new CriteriaBuilder();
             IManagementPackAccess mpAccess = _dataAccessProvider.GetMpAccess("Microsoft.ApplicationApprovalWorkflow.Core");
-            ManagementPackEnumeration resultStatusCompleted = mpAccess.GetEnumeration("RequestStatus.Requested");
+            ManagementPackEnumeration requestStatusRequested = mpAccess.GetEnumeration("RequestStatus.Requested");
             cb.Add(cb.And(cb.SimpleExpression("Microsoft.ApplicationApprovalWorkflow.Core.ApplicationRequest", "RequestId", CriteriaOperatorType.Equals, requestGuid),
-                                     cb.SimpleExpression("Microsoft.ApplicationApprovalWorkflow.Core.ApplicationRequest", "ApprovalResult", CriteriaOperatorType.Equals, resultStatusCompleted.Id.ToString())));
+                                     cb.SimpleExpression("Microsoft.ApplicationApprovalWorkflow.Core.ApplicationRequest", "ApprovalResult", CriteriaOperatorType.Equals, requestStatusRequested.Id.ToString())));
             var objects = mpAccess.ObjectQuery("Microsoft.ApplicationApprovalWorkflow.Core.ApplicationRequest", cb);
 
             // Count and Any each run the query again, so the query runs twice.
