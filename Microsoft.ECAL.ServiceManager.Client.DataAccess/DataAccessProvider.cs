@@ -36,12 +36,12 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
                 return new BindableDataItem<ManagementPackClass>();
             var query = new DataAccessQuery();
 
-            var ManagementPackParameters = new Dictionary<string, object>();
+            var managementPackParameters = new Dictionary<string, object>();
             // This key is passed through exactly as written, and the adapter looks it up by that
             // spelling, so it must not be corrected here alone.
-            ManagementPackParameters.Add("MangementPackName", mpName);
+            managementPackParameters.Add("MangementPackName", mpName);
 
-            var managementPackList = query.QueryAdapter(ManagementPackParameters, null,
+            var managementPackList = query.QueryAdapter(managementPackParameters, null,
                 typeof(ManagementPackAdapter), ManagementPackAdapter.AdapterName);
 
             // A null result and an empty list are treated alike: both end in ElementNotFound.
@@ -270,8 +270,8 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
             parameters.Add("SourceID", currentItem["$Id$"].ToString());
             parameters.Add("RelationShipType", relationshipName);
 
-            var queryResult = new DataAccessQuery();
-            var relatedObjects = queryResult.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
+            var query = new DataAccessQuery();
+            var relatedObjects = query.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
                 ManagementGroupDataSource.DataSourceName, parameters, null);
 
             IList<IDataItem> data = new System.Collections.ObjectModel.Collection<IDataItem>();
@@ -296,8 +296,8 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
             // source end is what gets collected below.
             parameters.Add("SeedType", "false");
 
-            var queryResult = new DataAccessQuery();
-            var relatedObjects = queryResult.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
+            var query = new DataAccessQuery();
+            var relatedObjects = query.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
                 ManagementGroupDataSource.DataSourceName, parameters, null);
 
             IList<IDataItem> data = new System.Collections.ObjectModel.Collection<IDataItem>();
@@ -325,8 +325,8 @@ namespace Microsoft.ECAL.ServiceManager.Client.DataAccess
             parameters.Add("SourceID", currentItem["$Id$"].ToString());
             parameters.Add("RelationShipType", relationshipName);
 
-            var queryResult = new DataAccessQuery();
-            var relatedObjects = queryResult.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
+            var query = new DataAccessQuery();
+            var relatedObjects = query.QueryAdapter(EnterpriseManagementRelationshipObjectAdapter.AdapterName, typeof(EnterpriseManagementRelationshipObjectAdapter),
                 ManagementGroupDataSource.DataSourceName, parameters, null);
 
             // Returns the relationship objects themselves, with both "Source" and "Target",
