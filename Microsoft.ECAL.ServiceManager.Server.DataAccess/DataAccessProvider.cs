@@ -62,16 +62,16 @@ namespace Microsoft.ECAL.ServiceManager.Server.DataAccess
         }
 
         /// <summary>
-        /// Gets or init DataAccess component for management pack <paramref name="managmentPackName"/>
+        /// Gets or init DataAccess component for management pack <paramref name="managementPackName"/>
         /// </summary>
-        /// <param name="managmentPackName">Management pack name</param>
+        /// <param name="managementPackName">Management pack name</param>
         /// <returns>IManagementPackAccess component</returns>
-        private IManagementPackAccess GetOrInitManagementPackAccess(string managmentPackName)
+        private IManagementPackAccess GetOrInitManagementPackAccess(string managementPackName)
         {
-            string mpKey = GetMpKey(managmentPackName);
+            string mpKey = GetMpKey(managementPackName);
             // The ContainsKey check keeps RegisterMpAccess from throwing on an already registered
             // pack.
-            return _managementPackAccessInstances.ContainsKey(mpKey) ? _managementPackAccessInstances[mpKey] : RegisterMpAccess(managmentPackName);
+            return _managementPackAccessInstances.ContainsKey(mpKey) ? _managementPackAccessInstances[mpKey] : RegisterMpAccess(managementPackName);
         }
 
         /// <summary>
@@ -122,8 +122,7 @@ namespace Microsoft.ECAL.ServiceManager.Server.DataAccess
         public IWrappedManagementObject GetObject(Guid objectId)
         {
             var managementObject = _managementGroup.EntityObjects.GetObject<EnterpriseManagementObject>(objectId, ObjectQueryOptions.Default);
-            var ss = new EnterpriseManagementObjectProjection(managementObject);
-            return DataAccessProvider.Wrap(_managementGroup.EntityObjects.GetObject<EnterpriseManagementObject>(objectId, ObjectQueryOptions.Default), _managementGroup);
+            return DataAccessProvider.Wrap(managementObject, _managementGroup);
         }
 
         public IComposableProjection GetObjectProjection(Guid objectId)
@@ -159,10 +158,10 @@ namespace Microsoft.ECAL.ServiceManager.Server.DataAccess
 
         public IList<ManagementPackObjectTemplate> GetObjectTemplates(string templateId, Guid typeConstraintId)
         {
-            var objectTemplateCiteria = new ManagementPackObjectTemplateCriteria(
+            var objectTemplateCriteria = new ManagementPackObjectTemplateCriteria(
                 string.Format("Name = '{0}' and TypeConstraint = '{1}'",
                     EscapeCriteriaValue(templateId), typeConstraintId));
-            return _managementGroup.Templates.GetObjectTemplates(objectTemplateCiteria);
+            return _managementGroup.Templates.GetObjectTemplates(objectTemplateCriteria);
         }
 
         public IList<ManagementPack> GetManagementPacks()
