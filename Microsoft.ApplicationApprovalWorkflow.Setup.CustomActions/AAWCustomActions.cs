@@ -91,7 +91,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                 string cmHost = session.CustomActionData["ConfigurationManagerHost"].ToString();
                 string cmSite = session.CustomActionData["ConfigurationManagerSite"].ToString();
                 string userNameCM = session.CustomActionData["RunAsCM_Username"].ToString();
-                string orchs = session.CustomActionData["OrchestratorHost"].ToString();
+                string orchestratorHost = session.CustomActionData["OrchestratorHost"].ToString();
                 string assemblyFolderLocation = rootFolder + "\\Assemblies";
                 // %TEMP% is expanded in this custom action's process. The folder therefore belongs
                 // to the account that runs deferred setup, not the account that ran the dialog.
@@ -102,7 +102,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                 string requestPoll = session.CustomActionData["ApplicationRequestPollFrequency"].ToString();
 
                 ServiceManager smHelper = new ServiceManager(serviceManagerHost);
-                smHelper.ProgressMessage += Delegate_HandleProgressMessage1;
+                smHelper.ProgressMessage += Delegate_HandleImportProgressMessage;
                 smHelper.CommonMPPrefix = "Microsoft.ApplicationApprovalWorkflow";
                 smHelper.ManagementPacksUnsealed = individualManagementPacks;
                 smHelper.ManagementPacksSealed = managementPacks;
@@ -118,7 +118,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                     // A failed or thrown import is logged, and the runbook step does not run.
                     importResult = smHelper.ImportManagementPacks(true);
                     // _progressMessage holds every line the helper reported through
-                    // Delegate_HandleProgressMessage1 during the import. It is cleared right
+                    // Delegate_HandleImportProgressMessage during the import. It is cleared right
                     // after, so the runbook step starts with an empty buffer.
                     session.Log(_progressMessage + "\r\n\r\n");
                 }
@@ -139,7 +139,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
 
                     InstallerProgressMessage(session, "Sensitive Values Encrypted");
 
-                    scoDeployHelper.ProgressMessage += Delegate_HandleProgressMessage;
+                    scoDeployHelper.ProgressMessage += Delegate_HandleRunbookProgressMessage;
 
                     InstallerProgressMessage(session, "Configuring Runbook Environment");
                     // Each ReplaceRunbookValue call fills one named value in the export with the
@@ -153,7 +153,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
                     scoDeployHelper.ReplaceRunbookValue("RunAsUser_CM", userNameCM);
                     scoDeployHelper.ReplaceRunbookValue("RunAsPassword_CM", string.Empty);
 
-                    scoDeployHelper.ReplaceRunbookValue("OrchestratorHost", orchs);
+                    scoDeployHelper.ReplaceRunbookValue("OrchestratorHost", orchestratorHost);
                     scoDeployHelper.ReplaceRunbookValue("CustomSCOAssemblyFolder", assemblyFolderLocation);
                     scoDeployHelper.ReplaceRunbookValue("SCORunbookFolder", runBookFolder);
 
@@ -225,14 +225,14 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
         }
 
 
-        private static void Delegate_HandleProgressMessage(string message)
+        private static void Delegate_HandleRunbookProgressMessage(string message)
         {
             // Progress text piles up in one static buffer shared by both handlers. Each line ends
             // with CRLF, so the log keeps one line per message.
             _progressMessage += message + "\r\n";
         }
 
-        private static void Delegate_HandleProgressMessage1(string message)
+        private static void Delegate_HandleImportProgressMessage(string message)
         {
             _progressMessage += message + "\r\n";
         }
@@ -513,20 +513,20 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
             // An empty server list leaves every Contains check false, so the method returns true.
             List<string> mpList = allManagementPacks.Select(anMP => anMP.Name).ToList();
 
-            bool needToImport = false;
+            bool alreadyImported = false;
 
-            foreach (var manpac in managementPacks)
+            foreach (var managementPack in managementPacks)
             {
-                if (mpList.Contains(manpac.ManagementPackName))
+                if (mpList.Contains(managementPack.ManagementPackName))
                 {
-                    needToImport = true;
+                    alreadyImported = true;
                     break;
                 }
             }
 
             // Returns false as soon as any listed pack name already exists on the server, and true
             // only when none do.
-            return !needToImport;
+            return !alreadyImported;
         }
 
         private static bool ConnectToServiceManager(string smInstanceName, out EnterpriseManagementGroup smGroup, out Record errorMessage)
@@ -537,8 +537,7 @@ namespace Microsoft.ApplicationApprovalWorkflow.Setup
             errorMessage = null;
             try
             {
-                EnterpriseManagementGroup serviceManagergroup = new EnterpriseManagementGroup(settings);
-                smGroup = serviceManagergroup;
+                smGroup = new EnterpriseManagementGroup(settings);
                 connectionResult = true;
             }
             catch (ServiceNotRunningException)
