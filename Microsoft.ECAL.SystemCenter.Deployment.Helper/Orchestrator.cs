@@ -90,14 +90,14 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             // The path fixes the depth: only Objects under exactly three nested Folder elements
             // are searched. Names are unqualified, so elements in a namespace do not match. The
             // first Object whose Name equals valueToReplace exactly is used.
-            XElement emailAreaElement = _runbookFile.XPathSelectElements("ExportData/GlobalSettings/Variables/Folder/Folder/Folder/Objects/Object")
+            XElement variableElement = _runbookFile.XPathSelectElements("ExportData/GlobalSettings/Variables/Folder/Folder/Folder/Objects/Object")
                 .FirstOrDefault(obj => obj.Elements("Name").Any(name => name.Value == valueToReplace));
 
-            if (emailAreaElement != null)
+            if (variableElement != null)
             {
                 // The Object needs a Value child or this throws. SetValue replaces its content and
                 // escapes the text.
-                emailAreaElement.Element("Value").SetValue(newValue);
+                variableElement.Element("Value").SetValue(newValue);
                 InvokeProgressMessage("[-] Value Replaced: in = " + valueToReplace + ", out = " + newValue);
             }
             else

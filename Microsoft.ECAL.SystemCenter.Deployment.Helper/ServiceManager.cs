@@ -686,18 +686,18 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             var mps = smGroup.ManagementPacks.GetManagementPacks();
             var mpList = mps.Select(anMP => anMP.Name).ToList();
 
-            var checkMPStatus = false;
+            var alreadyImported = false;
             foreach (var mpImport in importList)
             {
                 if (mpList.Contains(mpImport.ManagementPackName))
                 {
-                    checkMPStatus = true;
+                    alreadyImported = true;
                     break;
                 }
             }
 
             // Returns true only when none of the listed packs is installed on the server.
-            return (!checkMPStatus);
+            return (!alreadyImported);
         }
 
         private bool ConnectToServiceManager(string smInstanceName, out EnterpriseManagementGroup smGroup, out string errorMessage)
@@ -708,9 +708,7 @@ namespace Microsoft.ECAL.SystemCenter.Deployment.Helper
             errorMessage = null;
             try
             {
-                var smGroup2 = new EnterpriseManagementGroup(connectionSettings);
-                smGroup = smGroup2;
-                
+                smGroup = new EnterpriseManagementGroup(connectionSettings);
                 result = true;
             }
             catch (ServiceNotRunningException)
